@@ -17,7 +17,6 @@ using RoR2.UI;
 using UnityEngine;
 using EntityStates.Huntress;
 using UnityEngine.AddressableAssets;
-using JJBAMod.SkillStates;
 using BepInEx.Configuration;
 using System.Linq;
 using System;
