@@ -126,12 +126,12 @@ namespace RoR2
         public EntityState state { get; private set; }
         EntityState nextState;
 
-        public static EntityState Instantiate(SerializableEntityStateType type) => type.stateType is Type t ? (EntityState)Activator.CreateInstance(t, true) : null;
+        internal static EntityState InstantiateState(SerializableEntityStateType type) => type.stateType is Type t ? (EntityState)Activator.CreateInstance(t, true) : null;
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) =>
             gameObject ? gameObject.GetComponents<EntityStateMachine>().FirstOrDefault(m => m && m.customName == customName) : null;
 
         void Awake() { state = null; nextState = null; }
-        void Start() { if (state == null && nextState == null) SetState(Instantiate(initialStateType) ?? Instantiate(mainStateType) ?? new Idle()); }
+        void Start() { if (state == null && nextState == null) SetState(InstantiateState(initialStateType) ?? InstantiateState(mainStateType) ?? new Idle()); }
 
         public void SetState(EntityState newState)
         {
@@ -144,7 +144,7 @@ namespace RoR2
             if (state == newState) newState.OnEnter();
         }
         public void SetNextState(EntityState newNextState) { if (newNextState != null) { newNextState.outer = this; nextState = newNextState; } }
-        public void SetNextStateToMain() => SetNextState(Instantiate(mainStateType) ?? new Idle());
+        public void SetNextStateToMain() => SetNextState(InstantiateState(mainStateType) ?? new Idle());
         public bool HasPendingState() => nextState != null;
         public bool CanInterruptState(InterruptPriority interruptPriority) => (nextState ?? state) is EntityState s ? s.GetMinimumInterruptPriority() <= interruptPriority : true;
         public bool SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)
@@ -274,7 +274,7 @@ namespace RoR2.Skills
         public virtual bool CanExecute(GenericSkill skillSlot) { var m = skillSlot.stateMachine; return IsReady(skillSlot) && m && m.CanInterruptState(interruptPriority); }
         public virtual EntityState InstantiateNextState(GenericSkill skillSlot)
         {
-            var state = EntityStateMachine.Instantiate(activationState);
+            var state = EntityStateMachine.InstantiateState(activationState);
             if (state is ISkillState s) s.activatorSkillSlot = skillSlot;
             return state;
         }
