@@ -35,8 +35,8 @@ namespace JJBAMod.Modules.Stands
             remaining = duration;
             color = tint;
             alternateA = a; alternateB = b; alternateTimer = 0f;
-            animator = GetComponentInChildren<Animator>();
-            renderers = GetComponentsInChildren<SkinnedMeshRenderer>();
+            animator = GetComponentInChildren<Animator>(true);
+            renderers = GetComponentsInChildren<SkinnedMeshRenderer>(true);
             if (!material) material = new Material(FX.SpriteMaterial);
             SetUpParticles();
             SetParticles(true);
