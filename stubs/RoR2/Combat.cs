@@ -183,7 +183,7 @@ namespace RoR2
         public IEnumerable<HurtBox> GetResults() => candidates.Where(h => h).ToArray();
     }
 
-    // Shows a live copy of its prefab on the target while active; it ticks at the start of every frame step while active or showing.
+    // Shows a live copy of its prefab on the target while active (destroyed when inactive); it ticks at the start of every frame step while active or showing.
     public class Indicator
     {
         public GameObject owner, visualizerPrefab, visualizerInstance;
@@ -203,7 +203,7 @@ namespace RoR2
             {
                 if (show) visualizerInstance.transform.position = target.position;
                 if (visualizerInstance.activeSelf != show) visualizerInstance.SetActive(show);
-                if (!owner) { UnityEngine.Object.Destroy(visualizerInstance); visualizerInstance = null; }
+                if (!activeField || !owner) { UnityEngine.Object.Destroy(visualizerInstance); visualizerInstance = null; }
             }
             bool tick = activeField && owner;
             if (tick == ticking) return;
