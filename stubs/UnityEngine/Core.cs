@@ -25,7 +25,6 @@ namespace UnityEngine
 
         public static void Destroy(Object target, float delay = 0f) => HostStubs.World.Destroy(target, delay);
         public static void DestroyImmediate(Object target) => HostStubs.World.DestroyNow(target);
-        public static void DontDestroyOnLoad(Object target) { }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
             HostStubs.World.objects.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
@@ -122,11 +121,9 @@ namespace UnityEngine
     public class ScriptableObject : Object
     {
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T { name = typeof(T).Name };
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type);
     }
 
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute
     {
@@ -197,7 +194,6 @@ namespace UnityEngine
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -228,7 +224,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
@@ -248,7 +243,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started, onEnabled;
-        public void Invoke(string methodName, float time) => HostStubs.World.Later(time, () => HostStubs.World.Send(this, methodName));
     }
 
     public class Transform : Component, IEnumerable
@@ -300,14 +294,11 @@ namespace UnityEngine
             set => localRotation = parentField ? Quaternion.Inverse(parentField.rotation) * value : value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentField ? Vector3.Scale(parentField.lossyScale, localScale) : localScale;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -322,8 +313,6 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
 
         public Transform root => parentField ? parentField.root : this;
         public int childCount => children.Count;
@@ -337,8 +326,6 @@ namespace UnityEngine
             parentField.children.Remove(this);
             parentField.children.Insert(Mathf.Clamp(index, 0, parentField.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
     }
 
@@ -433,22 +420,15 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random random = new System.Random(1);
-        public static void InitState(int seed) => random = new System.Random(seed);
+        static readonly System.Random random = new System.Random(1);
         public static float value => (float)random.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
-        public static Vector3 insideUnitSphere
-        {
-            get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f || v.sqrMagnitude < 1e-6f); return v; }
-        }
     }
 
     public static class Debug
     {
         public static readonly List<string> Lines = new List<string>();
-        public static void Log(object message) => Lines.Add(message?.ToString());
         public static void LogWarning(object message) => Lines.Add("Warning: " + message);
         public static void LogError(object message) { Lines.Add("Error: " + message); Console.Error.WriteLine(message); }
         public static void LogException(Exception exception) => LogError(exception);
@@ -465,7 +445,6 @@ namespace HostStubs
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<(float due, Object target)> pending = new List<(float, Object)>();
-        static readonly List<(float due, Action action)> later = new List<(float, Action)>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
         public static event Action FrameStarted;
@@ -482,7 +461,6 @@ namespace HostStubs
             foreach (MonoBehaviour b in Live()) if (!b.started && Runs(b)) { b.started = true; Send(b, "Start"); }
             foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (MonoBehaviour b in Live()) if (b.started && Runs(b)) Send(b, message);
-            foreach (var item in later.Where(l => l.due <= Time.time).ToArray()) { later.Remove(item); item.action(); }
             foreach (var item in pending.Where(p => p.due <= Time.time).ToArray()) { pending.Remove(item); DestroyNow(item.target); }
             Input.NextFrame();
         }
@@ -493,8 +471,6 @@ namespace HostStubs
 
         static List<MonoBehaviour> Live() => objects.Where(g => g && g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
         static bool Runs(MonoBehaviour b) => b && b.enabled && b.gameObject.activeInHierarchy;
-
-        internal static void Later(float delay, Action action) => later.Add((Time.time + delay, action));
 
         internal static void Send(MonoBehaviour b, string message)
         {
