@@ -23,7 +23,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = instancesList.AsReadOnly();
         public Camera sceneCam;
         public CharacterBody targetBody;
-        public GameObject target => targetBody ? targetBody.gameObject : null;
         public LocalUser localUserViewer;
         public HUD hud;
         public CameraModeBase cameraMode = CameraModePlayerBasic.playerBasic;
@@ -83,7 +82,6 @@ namespace RoR2
     public static class LocalUserManager
     {
         static readonly List<LocalUser> localUsersList = new List<LocalUser>();
-        public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
         public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
 
         // Stand-in: a local user viewing `body` through a new rig ("CameraRig") with a HUD built by HUD.Create.

@@ -12,13 +12,9 @@ namespace RoR2
     public struct TeamMask
     {
         public int a;
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = (1 << (int)TeamIndex.Count) - 1 };
-        public static readonly TeamMask allButNeutral = new TeamMask { a = all.a & ~1 };
         public bool HasTeam(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count && (a & 1 << (int)teamIndex) != 0;
-        public void AddTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a |= 1 << (int)teamIndex; }
         public void RemoveTeam(TeamIndex teamIndex) { if (teamIndex >= 0 && teamIndex < TeamIndex.Count) a &= ~(1 << (int)teamIndex); }
-        public static TeamMask GetEnemyTeams(TeamIndex teamIndex) { var m = all; m.RemoveTeam(teamIndex); return m; }
     }
 
     public class TeamComponent : MonoBehaviour
@@ -31,9 +27,7 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye, isSniperTarget;
-        public short indexInGroup = -1;
+        public bool isBullseye;
         Collider col;
         public Collider collider { get => col ? col : col = GetComponent<Collider>(); set => col = value; }
         bool hasTeam;
@@ -54,23 +48,13 @@ namespace RoR2
         void OnDisable() => all.Remove(this);
     }
 
-    public class HurtBoxGroup : MonoBehaviour
-    {
-        public HurtBox[] hurtBoxes = Array.Empty<HurtBox>();
-        public HurtBox mainHurtBox;
-        public int bullseyeCount;
-    }
-
     // Stand-in: the reference keeps the hurt box itself; on the wire it travels as an id into a registry of written hurt boxes.
     public struct HurtBoxReference
     {
         HurtBox hurtBox;
         internal static readonly Dictionary<int, HurtBox> registry = new Dictionary<int, HurtBox>();
         public static HurtBoxReference FromHurtBox(HurtBox hurtBox) => new HurtBoxReference { hurtBox = hurtBox ? hurtBox : null };
-        public static HurtBoxReference FromRootObject(GameObject root) => FromHurtBox(root ? root.GetComponentInChildren<HurtBox>(true) : null);
-        public GameObject rootObject => hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : null;
         public HurtBox ResolveHurtBox() => hurtBox ? hurtBox : null;
-        public GameObject ResolveGameObject() => hurtBox ? hurtBox.gameObject : null;
         internal int Id { get { if (!hurtBox) return 0; int id = hurtBox.GetInstanceID(); registry[id] = hurtBox; return id; } }
         internal static HurtBoxReference FromId(int id) => FromHurtBox(registry.TryGetValue(id, out var h) ? h : null);
     }
@@ -109,8 +93,6 @@ namespace RoR2
         public NetworkSoundEventIndex impactSound = NetworkSoundEventIndex.Invalid;
         readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
 
-        public void ResetIgnoredHealthComponents() => ignoredHealthComponentList.Clear();
-
         // Hits every live hurt box inside the group's boxes that is not on the attacker's team nor its own body, each health component once per attack.
         public bool Fire(List<HurtBox> hitResults = null)
         {
@@ -144,10 +126,9 @@ namespace RoR2
     public class BullseyeSearch
     {
         public enum SortMode { None, Distance, Angle, DistanceAndAngle }
-        public CharacterBody viewer;
         public Vector3 searchOrigin, searchDirection;
         public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, minAngleFilter, maxAngleFilter = 180f;
-        public bool filterByLoS = true, filterByDistinctEntity;
+        public bool filterByLoS = true;
         public TeamMask teamMaskFilter = TeamMask.all;
         public SortMode sortMode = SortMode.Distance;
         List<HurtBox> candidates = new List<HurtBox>();
@@ -192,8 +173,6 @@ namespace RoR2
         public Indicator(GameObject owner, GameObject visualizerPrefab) { this.owner = owner; this.visualizerPrefab = visualizerPrefab; }
         public bool active { get => activeField; set { activeField = value; Refresh(); } }
         public Transform targetTransform { get => target; set { target = value; Refresh(); } }
-        public Transform visualizerTransform => visualizerInstance ? visualizerInstance.transform : null;
-        public bool hasVisualizer => visualizerInstance;
 
         void Refresh()
         {
@@ -215,20 +194,17 @@ namespace RoR2
     public class InputBankTest : MonoBehaviour
     {
         Vector3? origin, direction;
-        public Vector3 moveVector;
         public Vector3 aimOrigin
         {
             get => origin ?? (GetComponent<CharacterBody>() is CharacterBody b && b ? b.corePosition : transform.position);
             set => origin = value;
         }
         public Vector3 aimDirection { get => direction ?? transform.forward; set => direction = value.normalized; }
-        public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
 
     public class CharacterDirection : MonoBehaviour
     {
         public Transform targetTransform;
-        public Vector3 moveVector;
         bool hasForward;
         Vector3 forwardField;
         // Setting it turns the model (targetTransform), or the object itself when there is none, to face it on the ground plane.
@@ -244,18 +220,16 @@ namespace RoR2
                 (targetTransform ? targetTransform : transform).rotation = Quaternion.LookRotation(forwardField);
             }
         }
-        public float yaw { get => Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg; set => forward = Quaternion.Euler(0f, value, 0f) * Vector3.forward; }
     }
 
     public class CharacterMotor : MonoBehaviour
     {
-        public Vector3 velocity, moveDirection;
-        public bool isGrounded = true;
+        public Vector3 velocity;
     }
 
     public class ModelLocator : MonoBehaviour
     {
-        public Transform modelTransform, modelBaseTransform;
+        public Transform modelTransform;
     }
 
     public class CharacterModel : MonoBehaviour
@@ -270,11 +244,6 @@ namespace RoR2
     {
         public readonly int intVal;
         LayerIndex(string name) { intVal = LayerMask.NameToLayer(name); }
-        public LayerMask mask => intVal >= 0 ? 1 << intVal : 0;
-        public static readonly LayerIndex invalidLayer = new LayerIndex(null), defaultLayer = new LayerIndex("Default"), transparentFX = new LayerIndex("TransparentFX"),
-            ignoreRaycast = new LayerIndex("Ignore Raycast"), water = new LayerIndex("Water"), ui = new LayerIndex("UI"), world = new LayerIndex("World"),
-            ragdoll = new LayerIndex("Ragdoll"), debris = new LayerIndex("Debris"), collideWithCharacterHullOnly = new LayerIndex("CollideWithCharacterHullOnly"),
-            commandBodyOnly = new LayerIndex("CommandBodyOnly"), entityPrecise = new LayerIndex("EntityPrecise"), projectile = new LayerIndex("Projectile"),
-            pickups = new LayerIndex("Pickups"), noCollision = new LayerIndex("NoCollision"), fakeActor = new LayerIndex("FakeActor");
+        public static readonly LayerIndex entityPrecise = new LayerIndex("EntityPrecise"), projectile = new LayerIndex("Projectile");
     }
 }

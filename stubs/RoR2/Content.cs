@@ -25,8 +25,6 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> assets = new List<T>();
         IList IAssetList.List => assets;
-        public int Length => assets.Count;
-        public T this[int i] => assets[i];
         public void Add(T[] newAssets) { foreach (T a in newAssets) if (!(a is null) && !assets.Contains(a)) assets.Add(a); }
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -156,7 +154,6 @@ namespace RoR2
         public GameObject prefab;
         public EffectIndex index = EffectIndex.Invalid;
         public string prefabName;
-        public EffectDef() { }
         public EffectDef(GameObject prefab) { this.prefab = prefab; }
     }
     public static class EffectCatalog
@@ -201,18 +198,14 @@ namespace RoR2
 
     public class SurvivorDef : ScriptableObject { }
     public class UnlockableDef : ScriptableObject { }
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
     [Serializable] public struct ItemDisplayRule
     {
-        public ItemDisplayRuleType ruleType;
         public GameObject followerPrefab;
-        public string childName;
-        public Vector3 localPos, localAngles, localScale;
     }
     [Serializable] public struct DisplayRuleGroup { public ItemDisplayRule[] rules; }
     public class ItemDisplayRuleSet : ScriptableObject
     {
-        [Serializable] public struct KeyAssetRuleGroup { public UnityEngine.Object keyAsset; public DisplayRuleGroup displayRuleGroup; }
+        [Serializable] public struct KeyAssetRuleGroup { public DisplayRuleGroup displayRuleGroup; }
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
     }
 }

@@ -15,7 +15,7 @@ namespace RoR2
         public float coreHeight = 1f;
         public float baseMaxHealth = 110f, baseDamage = 12f, baseAttackSpeed = 1f, baseMoveSpeed = 7f, baseArmor, baseCrit = 1f, sprintingSpeedMultiplier = 1.45f;
         public float maxHealth, damage, attackSpeed, moveSpeed, armor, crit;
-        public bool isPlayerControlled, hasAuthority = true, hasEffectiveAuthority = true;
+        public bool isPlayerControlled, hasEffectiveAuthority = true;
         bool sprinting;
         public bool isSprinting { get => sprinting; set { if (sprinting == value) return; sprinting = value; RecalculateStats(); } }
         public Vector3 footPosition => transform.position;
@@ -224,8 +224,6 @@ namespace RoR2
             ec.effectData = effectData;
             if (ec.applyScale) fx.transform.localScale = Vector3.one * effectData.scale;
         }
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit) =>
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
         public static void SimpleSoundEffect(NetworkSoundEventIndex soundEventIndex, Vector3 position, bool transmit)
         {
             string eventName = NetworkSoundEventCatalog.GetEventNameFromNetworkIndex(soundEventIndex);

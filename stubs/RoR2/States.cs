@@ -15,8 +15,6 @@ namespace EntityStates
     {
         public string _typeName;
         public SerializableEntityStateType(Type stateType) : this() { this.stateType = stateType; }
-        public SerializableEntityStateType(string typeName) { _typeName = typeName ?? ""; }
-        public string typeName => _typeName ?? "";
         // Found by its assembly-qualified name, else by its full name among the loaded assemblies.
         public Type stateType
         {
@@ -38,13 +36,10 @@ namespace EntityStates
         protected GameObject gameObject => outer.gameObject;
         protected Transform transform => outer.transform;
         protected CharacterBody characterBody => outer.GetComponent<CharacterBody>();
-        protected HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
         protected InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         protected CharacterMotor characterMotor => outer.GetComponent<CharacterMotor>();
         protected CharacterDirection characterDirection => outer.GetComponent<CharacterDirection>();
         protected ModelLocator modelLocator => outer.GetComponent<ModelLocator>();
-        protected SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
-        protected TeamComponent teamComponent => outer.GetComponent<TeamComponent>();
         protected bool isAuthority { get { var b = characterBody; return !b || b.hasEffectiveAuthority; } }
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -67,11 +62,6 @@ namespace EntityStates
         protected void PlayAnimation(string layerName, string animationStateName, string playbackRateParam, float duration, float transition = 0f)
         {
             if (duration > 0f) Play(layerName, animationStateName, playbackRateParam, duration, transition);
-        }
-        protected void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration) => Play(layerName, animationStateName, null, 0f, crossfadeDuration);
-        protected void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration)
-        {
-            if (duration > 0f) Play(layerName, animationStateName, playbackRateParam, duration, crossfadeDuration);
         }
         void Play(string layerName, string stateName, string rateParam, float duration, float transition)
         {
@@ -145,7 +135,6 @@ namespace RoR2
         }
         public void SetNextState(EntityState newNextState) { if (newNextState != null) { newNextState.outer = this; nextState = newNextState; } }
         public void SetNextStateToMain() => SetNextState(InstantiateState(mainStateType) ?? new Idle());
-        public bool HasPendingState() => nextState != null;
         public bool CanInterruptState(InterruptPriority interruptPriority) => (nextState ?? state) is EntityState s ? s.GetMinimumInterruptPriority() <= interruptPriority : true;
         public bool SetInterruptState(EntityState newNextState, InterruptPriority interruptPriority)
         {
@@ -153,7 +142,6 @@ namespace RoR2
             SetNextState(newNextState);
             return true;
         }
-        public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
 
         void FixedUpdate()
         {
@@ -206,13 +194,11 @@ namespace RoR2
             stock = d && d.fullRestockOnAssign ? maxStock : Mathf.Min(stock, maxStock);
         }
         public void SetBaseSkill(SkillDef newSkillDef) { baseSkill = newSkillDef; _ = skillDef; }
-        public SkillDef baseSkillDef => baseSkill;
         public CharacterBody characterBody => body ? body : body = GetComponent<CharacterBody>();
         public EntityStateMachine stateMachine { get { var d = skillDef; return d ? EntityStateMachine.FindByCustomName(gameObject, d.activationStateMachineName) : null; } }
         public Sprite icon { get { var d = skillDef; return d ? d.icon : null; } }
         public float baseRechargeInterval { get { var d = skillDef; return d ? d.baseRechargeInterval : 0f; } }
         public float finalRechargeInterval => baseRechargeInterval;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public bool IsReady() { var d = skillDef; return d && d.IsReady(this); }
         public bool CanExecute() { var d = skillDef; return d && d.CanExecute(this); }
         public bool ExecuteIfReady()
@@ -221,7 +207,6 @@ namespace RoR2
             skillDef.OnExecute(this);
             return true;
         }
-        public void Reset() { _ = skillDef; stock = maxStock; rechargeStopwatch = 0f; }
 
         void Awake() { body = GetComponent<CharacterBody>(); _ = skillDef; }
 
@@ -247,8 +232,6 @@ namespace RoR2
         {
             SkillSlot.Primary => primary, SkillSlot.Secondary => secondary, SkillSlot.Utility => utility, SkillSlot.Special => special, _ => null
         };
-        public SkillSlot FindSkillSlot(GenericSkill skill) =>
-            !skill ? SkillSlot.None : skill == primary ? SkillSlot.Primary : skill == secondary ? SkillSlot.Secondary : skill == utility ? SkillSlot.Utility : skill == special ? SkillSlot.Special : SkillSlot.None;
     }
 }
 
@@ -258,16 +241,14 @@ namespace RoR2.Skills
 
     public class SkillDef : ScriptableObject
     {
-        public string skillName, skillNameToken, skillDescriptionToken;
-        public string[] keywordTokens = Array.Empty<string>();
         public Sprite icon;
         public SerializableEntityStateType activationState;
         public string activationStateMachineName = "Weapon";
         public InterruptPriority interruptPriority = InterruptPriority.Any;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool resetCooldownTimerOnUse, fullRestockOnAssign = true, dontAllowPastMaxStocks, beginSkillCooldownOnSkillEnd,
-            cancelSprintingOnActivation = true, isCombatSkill = true, canceledFromSprinting, forceSprintDuringState, mustKeyPress;
+        public bool resetCooldownTimerOnUse, fullRestockOnAssign = true, beginSkillCooldownOnSkillEnd,
+            cancelSprintingOnActivation = true;
         public int skillIndex = -1;
 
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
@@ -291,7 +272,7 @@ namespace RoR2.Skills
 
     public class SkillFamily : ScriptableObject
     {
-        [Serializable] public struct Variant { public SkillDef skillDef; public UnlockableDef unlockableDef; }
+        [Serializable] public struct Variant { public SkillDef skillDef; }
         public Variant[] variants = Array.Empty<Variant>();
         public uint defaultVariantIndex;
         public int catalogIndex = -1;

@@ -187,7 +187,6 @@ namespace RoR2
         public static event System.Action onCurrentLanguageChanged;
         public static Language currentLanguage { get => current; set { current = value; onCurrentLanguageChanged?.Invoke(); } }
         public void SetStringByToken(string token, string localizedString) => strings[token] = localizedString;
-        public bool TokenIsRegistered(string token) => token != null && strings.ContainsKey(token);
         public string GetLocalizedStringByToken(string token) =>
             token != null && strings.TryGetValue(token, out string s) ? s : this != english ? english.GetLocalizedStringByToken(token) : token;
         public static string GetString(string token) => string.IsNullOrEmpty(token) ? "" : (currentLanguage ?? english).GetLocalizedStringByToken(token);

@@ -40,7 +40,6 @@ public class Animator : MonoBehaviour
     public float speed = 1f;
     public bool keepAnimatorStateOnDisable;
     public List<string> Played => D.played;
-    public int layerCount => L.Count;
     public int AddLayer(string name) { L.Add(new Layer { name = name }); return L.Count - 1; }
     public void AddState(string name, int layer = 0)
     {
@@ -105,9 +104,6 @@ public class Animator : MonoBehaviour
     T Get<T>(string n) => D.p.TryGetValue(n, out object v) && v is T t ? t : default;
     public void SetFloat(string name, float value) => D.p[name] = value;
     public float GetFloat(string name) => Get<float>(name);
-    public void SetBool(string name, bool value) => D.p[name] = value;
-    public bool GetBool(string name) => Get<bool>(name);
-    public void SetTrigger(string name) => D.p[name] = true;
 
     void Awake() => _ = D;
     void Update()
@@ -140,7 +136,6 @@ public class AnimationCurve
     Keyframe[] k = new Keyframe[0];
     public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
     public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = (value ?? new Keyframe[0]).OrderBy(x => x.time).ToArray(); }
-    public int length => k.Length;
     public float Evaluate(float time)
     {
         if (k.Length == 0) return 0f;
@@ -155,11 +150,6 @@ public class AnimationCurve
         return (2 * s3 - 3 * s2 + 1) * a.value + (s3 - 2 * s2 + s) * a.outTangent * dt + (-2 * s3 + 3 * s2) * b.value + (s3 - s2) * b.inTangent * dt;
     }
     public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-    public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-    {
-        float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-        return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-    }
 }
 
 public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -195,7 +185,7 @@ public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradient
 public class ParticleSystemRenderer : Renderer
 {
     public ParticleSystemRenderMode renderMode;
-    public float velocityScale, lengthScale = 2f, maxParticleSize = 0.5f, minParticleSize;
+    public float velocityScale, lengthScale = 2f, maxParticleSize = 0.5f;
 }
 
 // No particles are simulated. Playing emits until Stop (or, without loop, until duration has passed); after that it
@@ -206,7 +196,7 @@ public class ParticleSystem : MonoBehaviour
 {
     bool playing, emitting;
     float age, linger;
-    internal bool playOnAwake = true, loop = true, emissionOn = true, shapeOn = true, colorOn, sizeOn, limitOn;
+    internal bool playOnAwake = true, loop = true, shapeOn = true, colorOn, sizeOn, limitOn;
     internal float duration = 5f, radius = 1f, radiusThickness = 1f, dampen;
     internal int maxParticles = 1000;
     internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
@@ -217,7 +207,6 @@ public class ParticleSystem : MonoBehaviour
     internal ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
     internal Vector3 shapeScale = Vector3.one, shapeRotation;
 
-    public bool isPlaying => playing;
     public bool isEmitting => emitting;
     public MainModule main => new MainModule { s = this };
     public EmissionModule emission => new EmissionModule { s = this };
@@ -237,7 +226,6 @@ public class ParticleSystem : MonoBehaviour
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) p.playing = false;
         }
     }
-    public void Clear(bool withChildren = true) { foreach (ParticleSystem p in Systems(withChildren)) if (!p.emitting) p.playing = false; }
 
     void OnEnable() { if (playOnAwake) Play(false); }
     void Update()
@@ -292,9 +280,7 @@ public class ParticleSystem : MonoBehaviour
     public struct EmissionModule
     {
         internal ParticleSystem s;
-        public bool enabled { get => s.emissionOn; set => s.emissionOn = value; }
         public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
-        public int burstCount { get => s.bursts.Length; set { var b = s.bursts; Array.Resize(ref b, value); s.bursts = b; } }
         public void SetBursts(Burst[] bursts) => s.bursts = (Burst[])bursts.Clone();
         public int GetBursts(Burst[] bursts) { int n = Math.Min(bursts.Length, s.bursts.Length); Array.Copy(s.bursts, bursts, n); return n; }
     }

@@ -36,8 +36,6 @@ public class Texture2D : Texture
     public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) px[y * width + x] = Store(color); }
     int Wrap(int i, int n) => wrapMode == TextureWrapMode.Repeat ? ((i % n) + n) % n : Mathf.Clamp(i, 0, n - 1);
     public Color GetPixel(int x, int y) => px.Length == 0 ? default : px[Wrap(y, height) * width + Wrap(x, width)];
-    public Color[] GetPixels() => (Color[])px.Clone();
-    public void SetPixels(Color[] colors) { for (int i = 0; i < px.Length && i < colors.Length; i++) px[i] = Store(colors[i]); }
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 }
 
@@ -52,7 +50,7 @@ public class Sprite : Object
         new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
 }
 
-public struct BoneWeight { public int boneIndex0, boneIndex1, boneIndex2, boneIndex3; public float weight0, weight1, weight2, weight3; }
+public struct BoneWeight { public int boneIndex0; public float weight0; }
 
 // Arrays are never changed in place (setters replace them), so copies may share them; the submesh list is copied.
 public class Mesh : Object
@@ -76,7 +74,6 @@ public class Mesh : Object
         if (submesh < 0 || submesh >= subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
         subs[submesh] = triangles.Select(i => i + baseVertex).ToArray();
     }
-    internal Mesh Copy() => (Mesh)CloneSelf();
     protected override Object CloneSelf() { var m = (Mesh)base.CloneSelf(); m.subs = subs.ToList(); m.owner = null; return m; }
     internal void CopyTo(Mesh m) { m.v = v; m.w = w; m.subs = subs.ToList(); }
 }
@@ -93,7 +90,6 @@ public class Shader : Object
 
 public class Material : Object
 {
-    internal Renderer owner;
     Dictionary<string, object> props = new();
     HashSet<string> keywords = new();
     int queue = -1;
@@ -108,14 +104,12 @@ public class Material : Object
     T Get<T>(string n, T fallback) => props.TryGetValue(n, out object v) && v is T t ? t : fallback;
     public void SetFloat(string n, float value) => props[n] = value;
     public void SetFloat(int id, float value) => SetFloat(Shader.NameOf(id), value);
-    public float GetFloat(string n) => Get(n, 0f);
     public void SetColor(string n, Color value) => props[n] = value;
     public void SetColor(int id, Color value) => SetColor(Shader.NameOf(id), value);
     public Color GetColor(string n) => Get(n, n == "_Color" ? Color.white : Color.clear);
     public void SetTexture(string n, Texture value) => props[n] = value;
     public Texture GetTexture(string n) => Get<Texture>(n, null);
     public void EnableKeyword(string k) => keywords.Add(k);
-    public bool IsKeywordEnabled(string k) => keywords.Contains(k);
 }
 
 public class MaterialPropertyBlock
@@ -130,7 +124,6 @@ public class MaterialPropertyBlock
     public void SetColor(string n, Color value) => p[n] = value;
     public Color GetColor(string n) => Get<Color>(n);
     public void SetTexture(string n, Texture value) => p[n] = value;
-    public Texture GetTexture(string n) => Get<Texture>(n);
 }
 
 public class Renderer : Component
@@ -140,16 +133,6 @@ public class Renderer : Component
     internal Material[] mats = new Material[0];
     MaterialPropertyBlock block;
     public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
-    public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
-    // Like Unity, material/materials give this renderer its own copies on first use.
-    Material Own(int i)
-    {
-        Material m = mats[i];
-        if (m && m.owner != this) mats[i] = m = new Material(m) { name = m.name + " (Instance)", owner = this };
-        return m;
-    }
-    public Material material { get => mats.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }
-    public Material[] materials { get { for (int i = 0; i < mats.Length; i++) Own(i); return sharedMaterials; } set => sharedMaterials = value; }
     public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
     public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); if (block != null) dest.CopyFrom(block); }
     // Stand-in: a settable local box (default empty), placed by the transform.
@@ -177,18 +160,6 @@ public class MeshRenderer : Renderer { }
 public class MeshFilter : Component
 {
     public Mesh sharedMesh;
-    public Mesh mesh
-    {
-        get
-        {
-            if (sharedMesh && sharedMesh.owner == this) return sharedMesh;
-            Mesh m = sharedMesh ? sharedMesh.Copy() : new Mesh();
-            m.name = sharedMesh ? sharedMesh.name + " Instance" : "";
-            m.owner = this;
-            return sharedMesh = m;
-        }
-        set => sharedMesh = value;
-    }
 }
 
 // No skinning here: a baked mesh is the shared mesh as it is (bind pose), with its weights and faces.
@@ -196,8 +167,6 @@ public class SkinnedMeshRenderer : Renderer
 {
     public Mesh sharedMesh;
     public Transform[] bones = new Transform[0];
-    public Transform rootBone;
-    public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
     public void BakeMesh(Mesh mesh, bool useScale) { if (sharedMesh) sharedMesh.CopyTo(mesh); else new Mesh().CopyTo(mesh); }
 }
 
@@ -211,14 +180,13 @@ public class Light : Behaviour
 
 public class Camera : Behaviour
 {
-    public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+    public float fieldOfView = 60f;
     public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
     public static Camera main => allCameras.FirstOrDefault(c => c.tag == "MainCamera");
 }
 
 public class TextAsset : Object
 {
-    public TextAsset() : this("") { }
     public TextAsset(string text) { this.text = text ?? ""; }
     public string text { get; }
 }
@@ -257,12 +225,4 @@ public class AssetBundle : Object
     }
 
     public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a && string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
-    public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().Where(a => a).ToArray();
-    public string[] GetAllAssetNames() => assets.Where(a => a).Select(a => a.name).ToArray();
-    public void Unload(bool unloadAllLoadedObjects)
-    {
-        if (unloadAllLoadedObjects) foreach (Object a in assets) DestroyImmediate(a);
-        assets.Clear();
-        DestroyImmediate(this);
-    }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static void Press(KeyCode key) { if (key != KeyCode.None && held.Add(key)) down.Add(key); }
         public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
         public static void NextFrame() { down.Clear(); up.Clear(); }

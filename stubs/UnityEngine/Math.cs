@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's math value types (no engine here): Vector2/3/4, Quaternion, Mathf, Color, Rect, Bounds, Ray, as Unity defines them.
+// Stand-in for UnityEngine's math value types (no engine here): Vector2/3, Quaternion, Mathf, Color, Rect, Bounds, Ray, as Unity defines them.
 using System;
 using System.Linq;
 using M = System.MathF;
@@ -7,21 +7,10 @@ namespace UnityEngine;
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public static Vector2 zero => new(0, 0); public static Vector2 one => new(1, 1); public static Vector2 up => new(0, 1); public static Vector2 right => new(1, 0);
-    public float sqrMagnitude => x * x + y * y; public float magnitude => M.Sqrt(sqrMagnitude);
-    public Vector2 normalized => ((Vector3)this).normalized; public void Normalize() => this = normalized;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => Vector3.Lerp(a, b, t);
-    public static float Distance(Vector2 a, Vector2 b) => Vector3.Distance(a, b);
-    public static float Dot(Vector2 a, Vector2 b) => Vector3.Dot(a, b);
+    public static Vector2 zero => new(0, 0); public static Vector2 one => new(1, 1);
     public static Vector2 Scale(Vector2 a, Vector2 b) => Vector3.Scale(a, b);
     public static Vector2 operator +(Vector2 a, Vector2 b) => (Vector3)a + (Vector3)b;
     public static Vector2 operator -(Vector2 a, Vector2 b) => (Vector3)a - (Vector3)b;
-    public static Vector2 operator -(Vector2 a) => -(Vector3)a;
-    public static Vector2 operator *(Vector2 a, Vector2 b) => Scale(a, b);
-    public static Vector2 operator *(Vector2 a, float d) => (Vector3)a * d; public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static Vector2 operator /(Vector2 a, float d) => (Vector3)a / d;
-    public static bool operator ==(Vector2 a, Vector2 b) => (Vector3)a == (Vector3)b;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y); public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
     public override bool Equals(object o) => o is Vector2 v && (x, y).Equals((v.x, v.y));
     public override int GetHashCode() => (x, y).GetHashCode(); public override string ToString() => Mathf.F("F2", x, y);
@@ -32,7 +21,7 @@ namespace UnityEngine;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     public Vector3(float x, float y) : this(x, y, 0) { }
     public static Vector3 zero => new(0, 0, 0); public static Vector3 one => new(1, 1, 1); public static Vector3 up => new(0, 1, 0);
-    public static Vector3 down => new(0, -1, 0); public static Vector3 forward => new(0, 0, 1); public static Vector3 back => new(0, 0, -1);
+    public static Vector3 down => new(0, -1, 0); public static Vector3 forward => new(0, 0, 1);
     public static Vector3 right => new(1, 0, 0); public static Vector3 left => new(-1, 0, 0);
     public float sqrMagnitude => x * x + y * y + z * z; public float magnitude => M.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } } public void Normalize() => this = normalized;
@@ -44,10 +33,7 @@ namespace UnityEngine;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Project(Vector3 v, Vector3 n) { float q = Dot(n, n); return q < Mathf.Epsilon ? zero : n * (Dot(v, n) / q); }
-    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
     public static float Angle(Vector3 a, Vector3 b) { float d = M.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0 : M.Acos(Mathf.Clamp(Dot(a, b) / d, -1, 1)) * Mathf.Rad2Deg; }
-    public static float SignedAngle(Vector3 a, Vector3 b, Vector3 axis) => Angle(a, b) * Mathf.Sign(Dot(axis, Cross(a, b)));
     public static Vector3 Min(Vector3 a, Vector3 b) => new(M.Min(a.x, b.x), M.Min(a.y, b.y), M.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(M.Max(a.x, b.x), M.Max(a.y, b.y), M.Max(a.z, b.z));
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -60,13 +46,6 @@ namespace UnityEngine;
     public override bool Equals(object o) => o is Vector3 v && (x, y, z).Equals((v.x, v.y, v.z));
     public override int GetHashCode() => (x, y, z).GetHashCode(); public override string ToString() => Mathf.F("F2", x, y, z);
 }
-[Serializable] public struct Vector4
-{
-    public float x, y, z, w;
-    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
-    public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-}
 [Serializable] public struct Quaternion
 {
     public float x, y, z, w;
@@ -74,22 +53,9 @@ namespace UnityEngine;
     public static Quaternion identity => new(0, 0, 0, 1);
     public static Quaternion operator *(Quaternion l, Quaternion r) => new(l.w * r.x + l.x * r.w + l.y * r.z - l.z * r.y, l.w * r.y + l.y * r.w + l.z * r.x - l.x * r.z, l.w * r.z + l.z * r.w + l.x * r.y - l.y * r.x, l.w * r.w - l.x * r.x - l.y * r.y - l.z * r.z);
     public static Vector3 operator *(Quaternion q, Vector3 v) { Vector3 u = new(q.x, q.y, q.z), t = 2f * Vector3.Cross(u, v); return v + q.w * t + Vector3.Cross(u, t); }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion AngleAxis(float angle, Vector3 axis) { float m = axis.magnitude, h = angle * Mathf.Deg2Rad / 2, s = M.Sin(h) / m; return m < 1e-6f ? identity : new(axis.x * s, axis.y * s, axis.z * s, M.Cos(h)); }
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-    static float N(float r) => (r * Mathf.Rad2Deg % 360 + 360) % 360;
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            float s = 2 * (x * w - y * z); if (M.Abs(s) > 0.99999f) return new(N(M.Sign(s) * M.PI / 2), N(M.Atan2(2 * (y * w - x * z), 1 - 2 * (y * y + z * z))), 0);
-            return new(N(M.Asin(s)), N(M.Atan2(2 * (x * z + y * w), 1 - 2 * (x * x + y * y))), N(M.Atan2(2 * (x * y + z * w), 1 - 2 * (x * x + z * z))));
-        }
-        set => this = Euler(value);
-    }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 up)
     {
@@ -108,56 +74,42 @@ namespace UnityEngine;
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
     public static float Angle(Quaternion a, Quaternion b) { float d = M.Min(M.Abs(Dot(a, b)), 1); return d > 0.999999f ? 0 : M.Acos(d) * 2 * Mathf.Rad2Deg; }
     public static Quaternion RotateTowards(Quaternion a, Quaternion b, float maxDeg) { float g = Angle(a, b); return g == 0 ? b : SlerpUnclamped(a, b, M.Min(1, maxDeg / g)); }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t) { var d = Inverse(a) * b; Vector3 v = new(d.x, d.y, d.z); if (d.w < 0) v = -v; return a * AngleAxis(2 * M.Atan2(v.magnitude, M.Abs(d.w)) * Mathf.Rad2Deg * t, v); }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t) { float u = 1 - t; if (Dot(a, b) < 0) t = -t; return new Quaternion(a.x * u + b.x * t, a.y * u + b.y * t, a.z * u + b.z * t, a.w * u + b.w * t).normalized; }
     public Quaternion normalized { get { float m = M.Sqrt(Dot(this, this)); return m < Mathf.Epsilon ? identity : new(x / m, y / m, z / m, w / m); } }
     public override bool Equals(object o) => o is Quaternion q && (x, y, z, w).Equals((q.x, q.y, q.z, q.w));
     public override int GetHashCode() => (x, y, z, w).GetHashCode(); public override string ToString() => Mathf.F("F5", x, y, z, w);
 }
 public static class Mathf
 {
-    public const float PI = M.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon, Infinity = float.PositiveInfinity;
+    public const float PI = M.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon;
     internal static string F(string s, params float[] v) => "(" + string.Join(", ", v.Select(f => f.ToString(s, System.Globalization.CultureInfo.InvariantCulture))) + ")";
-    public static float Abs(float f) => M.Abs(f); public static int Abs(int i) => Math.Abs(i);
+    public static float Abs(float f) => M.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b; public static float Max(float a, float b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b; public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) => v.Length > 0 ? v.Min() : 0; public static float Max(params float[] v) => v.Length > 0 ? v.Max() : 0;
-    public static int Min(params int[] v) => v.Length > 0 ? v.Min() : 0; public static int Max(params int[] v) => v.Length > 0 ? v.Max() : 0;
+    public static float Max(params float[] v) => v.Length > 0 ? v.Max() : 0;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0, 1);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t); public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0;
     public static float MoveTowards(float c, float t, float d) => Abs(t - c) <= d ? t : c + Sign(t - c) * d;
     public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8);
     public static float Sqrt(float f) => M.Sqrt(f); public static float Pow(float f, float p) => M.Pow(f, p); public static float Exp(float p) => M.Exp(p);
-    public static float Log(float f) => M.Log(f); public static float Log(float f, float p) => M.Log(f, p);
-    public static float Sin(float f) => M.Sin(f); public static float Cos(float f) => M.Cos(f); public static float Tan(float f) => M.Tan(f);
-    public static float Asin(float f) => M.Asin(f); public static float Acos(float f) => M.Acos(f); public static float Atan(float f) => M.Atan(f);
+    public static float Sin(float f) => M.Sin(f); public static float Cos(float f) => M.Cos(f);
     public static float Atan2(float y, float x) => M.Atan2(y, x); public static float Sign(float f) => f >= 0 ? 1 : -1;
-    public static float Floor(float f) => M.Floor(f); public static float Ceil(float f) => M.Ceiling(f); public static float Round(float f) => M.Round(f);
-    public static int FloorToInt(float f) => (int)M.Floor(f); public static int CeilToInt(float f) => (int)M.Ceiling(f); public static int RoundToInt(float f) => (int)M.Round(f);
-    public static float SmoothStep(float a, float b, float t) { t = Clamp01(t); t = t * t * (3 - 2 * t); return b * t + a * (1 - t); }
-    public static float Repeat(float t, float n) => Clamp(t - Floor(t / n) * n, 0, n);
-    public static float PingPong(float t, float n) => n - Abs(Repeat(t, n * 2) - n);
-    public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360); return d > 180 ? d - 360 : d; }
+    public static int FloorToInt(float f) => (int)M.Floor(f); public static int CeilToInt(float f) => (int)M.Ceiling(f);
 }
 [Serializable] public struct Color
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1); public static Color black => new(0, 0, 0); public static Color clear => new(0, 0, 0, 0);
-    public static Color gray => new(.5f, .5f, .5f); public static Color grey => gray; public static Color red => new(1, 0, 0);
-    public static Color green => new(0, 1, 0); public static Color blue => new(0, 0, 1); public static Color cyan => new(0, 1, 1);
-    public static Color magenta => new(1, 0, 1); public static Color yellow => new(1, 0.92156863f, 0.015686275f);
+    public static Color gray => new(.5f, .5f, .5f); public static Color red => new(1, 0, 0);
+    public static Color blue => new(0, 0, 1); public static Color yellow => new(1, 0.92156863f, 0.015686275f);
     public static Color Lerp(Color x, Color y, float t) => x + (y - x) * Mathf.Clamp01(t);
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d); public static Color operator *(float d, Color x) => x * d;
-    public static Color operator /(Color x, float d) => new(x.r / d, x.g / d, x.b / d, x.a / d);
+    public static Color operator *(Color x, float d) => new(x.r * d, x.g * d, x.b * d, x.a * d);
     public static bool operator ==(Color x, Color y) { var d = x - y; return d.r * d.r + d.g * d.g + d.b * d.b + d.a * d.a < 9.99999944E-11f; }
     public static bool operator !=(Color x, Color y) => !(x == y);
     public override bool Equals(object o) => o is Color c && (r, g, b, a).Equals((c.r, c.g, c.b, c.a));
@@ -176,21 +128,13 @@ public static class Mathf
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
     public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
     public float xMin { get => x; set { float m = xMax; x = value; width = m - x; } }
     public float yMin { get => y; set { float m = yMax; y = value; height = m - y; } }
     public float xMax { get => x + width; set => width = value - x; }
     public float yMax { get => y + height; set => height = value - y; }
-    public Vector2 position { get => new(x, y); set { x = value.x; y = value.y; } }
     public Vector2 size { get => new(width, height); set { width = value.x; height = value.y; } }
-    public Vector2 center { get => new(x + width / 2, y + height / 2); set { x = value.x - width / 2; y = value.y - height / 2; } }
     public Vector2 min { get => new(xMin, yMin); set { xMin = value.x; yMin = value.y; } }
-    public Vector2 max { get => new(xMax, yMax); set { xMax = value.x; yMax = value.y; } }
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-    public bool Contains(Vector3 p) => Contains((Vector2)p);
-    public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
-    public static bool operator ==(Rect l, Rect r) => l.Equals(r); public static bool operator !=(Rect l, Rect r) => !l.Equals(r);
     public override bool Equals(object o) => o is Rect r && (x, y, width, height).Equals((r.x, r.y, r.width, r.height));
     public override int GetHashCode() => (x, y, width, height).GetHashCode();
     public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
@@ -205,9 +149,6 @@ public static class Mathf
     public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) / 2; center = min + extents; }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public bool Contains(Vector3 p) => p.Equals(Vector3.Min(Vector3.Max(p, min), max));
-    public bool Intersects(Bounds o) { Vector3 a = min, b = max, c = o.min, d = o.max; return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z; }
-    public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 [Serializable] public struct Ray
 {
@@ -215,32 +156,4 @@ public static class Mathf
     public Vector3 origin { get; set; }
     public Vector3 direction { get => d; set => d = value.normalized; }
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; d = direction.normalized; }
-    public Vector3 GetPoint(float distance) => origin + d * distance; public override string ToString() => $"Origin: {origin}, Dir: {d}";
-}
-[Serializable] public struct Matrix4x4
-{
-    public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-    Matrix4x4(float[] a) { m00 = a[0]; m10 = a[1]; m20 = a[2]; m30 = a[3]; m01 = a[4]; m11 = a[5]; m21 = a[6]; m31 = a[7]; m02 = a[8]; m12 = a[9]; m22 = a[10]; m32 = a[11]; m03 = a[12]; m13 = a[13]; m23 = a[14]; m33 = a[15]; }
-    float[] A() => new[] { m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33 };
-    public static Matrix4x4 zero => default;
-    public static Matrix4x4 identity => new() { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
-    public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s) { Vector3 a = q * Vector3.right * s.x, b = q * Vector3.up * s.y, c = q * Vector3.forward * s.z; return new(new[] { a.x, a.y, a.z, 0, b.x, b.y, b.z, 0, c.x, c.y, c.z, 0, p.x, p.y, p.z, 1 }); }
-    public static Matrix4x4 operator *(Matrix4x4 l, Matrix4x4 r) { float[] a = l.A(), b = r.A(), c = new float[16]; for (int i = 0; i < 64; i++) c[i & 15] += a[(i & 3) + (i >> 4) * 4] * b[(i >> 4) + (i & 12)]; return new(c); }
-    public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(m03, m13, m23);
-    public Vector3 MultiplyVector(Vector3 v) => new(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
-    public Matrix4x4 inverse
-    {
-        get
-        {
-            float[] a = A(), b = identity.A();
-            for (int c = 0, p = 0; c < 4; p = ++c)
-            {
-                for (int r = c + 1; r < 4; r++) if (M.Abs(a[r + c * 4]) > M.Abs(a[p + c * 4])) p = r;
-                float d = a[p + c * 4]; if (d == 0) return zero;
-                foreach (var x in new[] { a, b }) for (int k = 0; k < 16; k += 4) { float t = x[p + k] / d; x[p + k] = x[c + k]; x[c + k] = t; }
-                for (int r = 0; r < 4; r++) if (r != c) { float f = a[r + c * 4]; foreach (var x in new[] { a, b }) for (int k = 0; k < 16; k += 4) x[r + k] -= f * x[c + k]; }
-            }
-            return new(b);
-        }
-    }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Unity's physics (no physics engine here): colliders with world bounds from their transform, remembered ignored collider pairs, and the project's layer table.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine.Rendering { public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly } }
 // An empty namespace leaves no trace in the assembly, so each holds one internal marker type.
@@ -12,7 +11,7 @@ namespace UnityEngine
     // A disabled collider, or one on an inactive object, has empty bounds, as in Unity.
     public class Collider : Component
     {
-        public bool enabled = true, isTrigger;
+        public bool enabled = true;
         public Bounds bounds => enabled && gameObject.activeInHierarchy ? Box : default;
         internal virtual Bounds Box => new Bounds(transform.position, Vector3.zero);
     }
@@ -33,25 +32,8 @@ namespace UnityEngine
         }
     }
 
-    // direction: 0 X, 1 Y, 2 Z, the capsule's long axis.
-    public class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f, height = 2f;
-        public int direction = 1;
-        internal override Bounds Box
-        {
-            get
-            {
-                float d = 2f * radius, l = Mathf.Max(height, d);
-                return Renderer.WorldBox(transform, center, new Vector3(direction == 0 ? l : d, direction == 1 ? l : d, direction == 2 ? l : d));
-            }
-        }
-    }
-
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
         static readonly HashSet<(int, int)> ignored = new();
         static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -64,10 +46,6 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
         // Stand-in: the project's layer table (Unity's built-in layers and the game's own); unnamed slots are null.
         public static readonly string[] layerNames = new string[32];
         static LayerMask()
@@ -78,6 +56,5 @@ namespace UnityEngine
         }
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? layerNames[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : System.Array.IndexOf(layerNames, layerName);
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        public bool overrideSorting;
         // A root overlay canvas covers the stand-in's 1920x1080 screen (its place is left as it is).
         void LateUpdate() { if (renderMode == RenderMode.ScreenSpaceOverlay && !transform.parent) ((RectTransform)transform).sizeDelta = new Vector2(1920f, 1080f); }
     }
@@ -28,18 +27,14 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Material material;
         public RectTransform rectTransform => (RectTransform)transform;
     }
 
-    public abstract class MaskableGraphic : Graphic { public bool maskable = true; }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
-        public Type type;
-        public float fillAmount = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -53,7 +48,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance = new Vector2(1f, -1f);
-        public bool useGraphicAlpha = true;
     }
 
     public class Outline : Shadow { }
@@ -62,7 +56,6 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout;
-        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
     }
 
     [RequireComponent(typeof(Canvas))]
@@ -71,6 +64,5 @@ namespace UnityEngine.UI
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public float matchWidthOrHeight;
     }
 }
