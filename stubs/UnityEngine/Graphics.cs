@@ -55,7 +55,6 @@ public struct BoneWeight { public int boneIndex0; public float weight0; }
 // Arrays are never changed in place (setters replace them), so copies may share them; the submesh list is copied.
 public class Mesh : Object
 {
-    internal MeshFilter owner;
     Vector3[] v = new Vector3[0];
     BoneWeight[] w = new BoneWeight[0];
     List<int[]> subs = new List<int[]> { new int[0] };
@@ -74,7 +73,7 @@ public class Mesh : Object
         if (submesh < 0 || submesh >= subs.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
         subs[submesh] = triangles.Select(i => i + baseVertex).ToArray();
     }
-    protected override Object CloneSelf() { var m = (Mesh)base.CloneSelf(); m.subs = subs.ToList(); m.owner = null; return m; }
+    protected override Object CloneSelf() { var m = (Mesh)base.CloneSelf(); m.subs = subs.ToList(); return m; }
     internal void CopyTo(Mesh m) { m.v = v; m.w = w; m.subs = subs.ToList(); }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's KeyCode and legacy Input: keys are pressed/released by the driver, per-frame down/up sets reset by NextFrame.
+// Stand-in for UnityEngine's KeyCode and legacy Input: keys are pressed/released by the driver, the per-frame down set reset by NextFrame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -15,11 +15,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static void Press(KeyCode key) { if (key != KeyCode.None && held.Add(key)) down.Add(key); }
-        public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
-        public static void NextFrame() { down.Clear(); up.Clear(); }
+        public static void Release(KeyCode key) => held.Remove(key);
+        public static void NextFrame() => down.Clear();
     }
 }
