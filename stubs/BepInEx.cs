@@ -279,7 +279,7 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => keys != null && keys.Length > 0 ? keys[0] : KeyCode.None;
         public IEnumerable<KeyCode> Modifiers => keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
 
-        public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", Modifiers.Append(MainKey));
+        public override string ToString() => MainKey == KeyCode.None ? "None" : string.Join(" + ", keys);
 
         public static KeyboardShortcut Deserialize(string text)
         {
@@ -290,7 +290,7 @@ namespace BepInEx.Configuration
                 if (!Enum.IsDefined(typeof(KeyCode), name)) return Empty;
                 parsed.Add((KeyCode)Enum.Parse(typeof(KeyCode), name));
             }
-            return parsed.Count == 0 ? Empty : new KeyboardShortcut(parsed.Last(), parsed.Take(parsed.Count - 1).ToArray());
+            return parsed.Count == 0 ? Empty : new KeyboardShortcut(parsed[0], parsed.Skip(1).ToArray());
         }
 
         public override bool Equals(object obj) => obj is KeyboardShortcut k && k.ToString() == ToString();

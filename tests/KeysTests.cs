@@ -72,10 +72,12 @@ namespace JJBAMod.Tests
             Cfg.BindAndOptions("Test", "Plain", 3);
             Cfg.BindAndOptionsSlider("Test", "Slider", 1.5f, "How far", 0f, 5f, true);
             Cfg.CharacterEnableConfig("Test", "Hero");
+            Cfg.BindAndOptions("Test", "Shortcut", new KeyboardShortcut(KeyCode.P, KeyCode.LeftControl));
             string text = File.ReadAllText(Game.ConfigPath);
             Assert.Contains("\n## Plain\n# Setting type: Int32\n# Default value: 3\nPlain = 3\n", text);
             Assert.Contains("\n## How far (restart required)\n# Setting type: Single\n# Default value: 1.5\nSlider = 1.5\n", text);
             Assert.Contains("\n## Set to false to disable this character and as much of its code and content as possible (restart required)\n# Setting type: Boolean\n# Default value: true\nEnable Hero = true\n", text);
+            Assert.Contains("\nShortcut = P + LeftControl\n", text);
             File.WriteAllText(Game.ConfigPath, text.Replace("Plain = 3", "Plain = 3\nSaved = 9"));
             Cfg.MyConfig.Reload();
             Assert.Equal(9, Cfg.BindAndOptions("Test", "Saved", 4).Value);
@@ -104,9 +106,13 @@ namespace JJBAMod.Tests
             Assert.IsType<KeysFired>(EntityStateMachine.FindByCustomName(body.gameObject, "Weapon").state);
             Assert.Equal(0, Fire(KeyCode.G));
             World.Run(1f);
-            Rebind("LeftShift + G");
+            Rebind("G + LeftShift");
             Assert.Equal(0, Fire(KeyCode.G));
             Assert.Equal(1, Fire(KeyCode.LeftShift, KeyCode.G));
+            LocalUserManager.ClearLocalUsers();
+            HUD hud = LocalUserManager.AddLocalUser(body).cameraRigController.hud;
+            World.Step();
+            Assert.Equal("G", hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "ExtraSkillIcon0").GetComponentInChildren<TextMeshProUGUI>(true).text);
             Done(body);
         }
 
