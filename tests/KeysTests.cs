@@ -53,6 +53,8 @@ namespace JJBAMod.Tests
             return KeysFired.count - before;
         }
 
+        static GameObject Icon(HUD hud, int index) => hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "ExtraSkillIcon" + index).gameObject;
+
         static void Rebind(string text)
         {
             File.WriteAllText(Game.ConfigPath, File.ReadAllText(Game.ConfigPath).Replace("Stand Special Keybind = G", "Stand Special Keybind = " + text));
@@ -112,7 +114,7 @@ namespace JJBAMod.Tests
             LocalUserManager.ClearLocalUsers();
             HUD hud = LocalUserManager.AddLocalUser(body).cameraRigController.hud;
             World.Step();
-            Assert.Equal("G", hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "ExtraSkillIcon0").GetComponentInChildren<TextMeshProUGUI>(true).text);
+            Assert.Equal("G", Icon(hud, 0).GetComponentInChildren<TextMeshProUGUI>(true).text);
             Done(body);
         }
 
@@ -142,7 +144,7 @@ namespace JJBAMod.Tests
         {
             CharacterBody body = Player(out LocalUser user);
             HUD hud = user.cameraRigController.hud;
-            GameObject[] icons = Enumerable.Range(0, 3).Select(i => hud.GetComponentsInChildren<Transform>(true).Single(t => t.name == "ExtraSkillIcon" + i).gameObject).ToArray();
+            GameObject[] icons = Enumerable.Range(0, 3).Select(i => Icon(hud, i)).ToArray();
             Assert.Equal(new[] { "G", "X", "T" }, icons.Select(i => i.GetComponentInChildren<TextMeshProUGUI>(true).text));
             Assert.Equal(new[] { true, false, false }, icons.Select(i => i.activeSelf));
             SkillIcon icon = icons[0].GetComponent<SkillIcon>();
