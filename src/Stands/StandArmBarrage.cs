@@ -210,6 +210,7 @@ namespace JJBAMod.Modules.Stands
         {
             if (flashes) UnityEngine.Object.Destroy(flashes.gameObject);
             if (lines) UnityEngine.Object.Destroy(lines.gameObject);
+            if (material) UnityEngine.Object.Destroy(material);
         }
 
         private class Ghost
