@@ -57,7 +57,7 @@ namespace JJBAMod.Modules
 
             // Only renderers that are enabled now are recorded, so renderers that were already off
             // stay off after Show.
-            hidden = System.Array.FindAll(
+            hidden = Array.FindAll(
                 GetComponentsInChildren<Renderer>(),
                 renderer => renderer.enabled);
 

@@ -23,7 +23,7 @@ namespace JJBAMod.Modules
 
         static void HUD_Awake(On.RoR2.UI.HUD.orig_Awake orig, HUD self)
         {
-            orig.Invoke(self);
+            orig(self);
             self.gameObject.AddComponent<HudLayout>().hud = self;
         }
 

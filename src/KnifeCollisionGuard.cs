@@ -29,11 +29,11 @@ namespace JJBAMod.Modules
                 if (locator && locator.modelTransform)
                     ownerColliders.AddRange(locator.modelTransform.GetComponentsInChildren<Collider>(true));
 
-                JJBAMod.Modules.Stands.StandUser shadow = JJBAMod.Modules.Stands.StandUser.Of(owner);
+                StandUser standUser = StandUser.Of(owner);
                 // The check skips StandObject when it is the owner, whose colliders are already
                 // listed.
-                if (shadow && shadow.StandObject != owner)
-                    ownerColliders.AddRange(shadow.StandObject.GetComponentsInChildren<Collider>(true));
+                if (standUser && standUser.StandObject != owner)
+                    ownerColliders.AddRange(standUser.StandObject.GetComponentsInChildren<Collider>(true));
             }
 
             // Knives already flying don't collide with each other at all (so

@@ -20,7 +20,7 @@ namespace JJBAMod.Modules
 {
     internal class SkillDefInfo
     {
-        public string[] keywordTokens = System.Array.Empty<string>();
+        public string[] keywordTokens = Array.Empty<string>();
         public int baseMaxStock = 1;
         public int rechargeStock = 1;
         public int requiredStock = 1;

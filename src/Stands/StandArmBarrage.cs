@@ -47,7 +47,7 @@ namespace JJBAMod.Modules.Stands
         // Flashes face the camera in front of the arms; fast streaks stretch along their motion around them.
         private void SetUpParticles()
         {
-            Transform anchor = base.transform.parent ? base.transform.parent : base.transform;
+            Transform anchor = transform.parent ? transform.parent : transform;
             if (!flashes)
             {
                 flashes = FX.Particles(anchor.gameObject, "BarrageFlashes", FX.Spark, FX.Facing.Camera);
@@ -130,10 +130,10 @@ namespace JJBAMod.Modules.Stands
         private void Spawn()
         {
             if (renderers == null || !material) return;
-            Transform anchor = base.transform.parent ? base.transform.parent : base.transform;
+            Transform anchor = transform.parent ? transform.parent : transform;
             float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
             float radius = Mathf.Sqrt(UnityEngine.Random.value);
-            float scale = base.transform.lossyScale.x;
+            float scale = transform.lossyScale.x;
             Vector3 offset = (anchor.right * Mathf.Cos(angle) * radius * spreadSide
                 + anchor.up * Mathf.Sin(angle) * radius * spreadUp
                 + anchor.forward * (UnityEngine.Random.Range(0f, 0.25f) - pullBack)) * scale;

@@ -54,7 +54,7 @@ namespace JJBAMod.Modules.Stands
             return track;
         }
 
-        private RoR2.CameraRigController rig;
+        private CameraRigController rig;
         private Track track;
         private Shot[] shots;
         private Vector3 origin;
@@ -73,7 +73,7 @@ namespace JJBAMod.Modules.Stands
         public static StandCinematic Begin(CharacterBody body, Track track, Vector3 origin, Quaternion facing, float scale, Shot[] shots, string titleText, Color color, Color tint)
         {
             if (track == null || track.segments.Count == 0) return null;
-            foreach (RoR2.CameraRigController controller in RoR2.CameraRigController.readOnlyInstancesList)
+            foreach (CameraRigController controller in CameraRigController.readOnlyInstancesList)
             {
                 if (!controller || controller.targetBody != body || controller.localUserViewer == null) continue;
                 StandCinematic cinematic = new GameObject("StandCinematic").AddComponent<StandCinematic>();
@@ -126,7 +126,7 @@ namespace JJBAMod.Modules.Stands
             if (endTime >= 0f && age - endTime > (flashTime >= 0f ? 0.7f : 0.5f)) Destroy(gameObject);
         }
 
-        public void GetCameraState(RoR2.CameraRigController cameraRigController, ref CameraState cameraState)
+        public void GetCameraState(CameraRigController cameraRigController, ref CameraState cameraState)
         {
             if (TrackState(ref cameraState))
             {
@@ -158,9 +158,9 @@ namespace JJBAMod.Modules.Stands
             return false;
         }
 
-        public bool IsUserLookAllowed(RoR2.CameraRigController cameraRigController) => false;
-        public bool IsUserControlAllowed(RoR2.CameraRigController cameraRigController) => false;
-        public bool IsHudAllowed(RoR2.CameraRigController cameraRigController) => false;
+        public bool IsUserLookAllowed(CameraRigController cameraRigController) => false;
+        public bool IsUserControlAllowed(CameraRigController cameraRigController) => false;
+        public bool IsHudAllowed(CameraRigController cameraRigController) => false;
 
         private void BuildOverlay(string titleText, Color color)
         {

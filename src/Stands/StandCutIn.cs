@@ -19,7 +19,7 @@ namespace JJBAMod.Modules.Stands
         public static void Show(CharacterBody body, Texture texture, int panelCount)
         {
             if (!texture || !body) return;
-            foreach (RoR2.CameraRigController controller in RoR2.CameraRigController.readOnlyInstancesList)
+            foreach (CameraRigController controller in CameraRigController.readOnlyInstancesList)
             {
                 if (!controller || controller.targetBody != body || controller.localUserViewer == null) continue;
                 new GameObject("StandCutIn").AddComponent<StandCutIn>().Build(texture, panelCount);

@@ -48,7 +48,7 @@ namespace JJBAMod.Modules.Stands
         private bool modelFadeWasDisabled;
 
         // The timeline, camera, title and look. Everything else is shared.
-        protected abstract StandCutscene.Segment[] Segments { get; }
+        protected abstract Segment[] Segments { get; }
         protected abstract StandCinematic.Track Track { get; }
         protected abstract string TitleToken { get; }
 

@@ -16,7 +16,7 @@ namespace JJBAMod.Modules.Stands
             On.RoR2.UI.HUD.Awake += HUD_Awake;
         }
 
-        private static void HUD_Awake(On.RoR2.UI.HUD.orig_Awake orig, RoR2.UI.HUD self)
+        private static void HUD_Awake(On.RoR2.UI.HUD.orig_Awake orig, HUD self)
         {
             orig(self);
             self.gameObject.AddComponent<StandHud>().hud = self;
@@ -57,7 +57,7 @@ namespace JJBAMod.Modules.Stands
 
         // Found once and kept rather than asked for on every frame. SkillIcons are re-made when the loadout
         // changes, so the set is checked again only occasionally.
-        private RoR2.UI.SkillIcon[] rowIcons;
+        private SkillIcon[] rowIcons;
         private float rowIconsAge;
 
         // The gauge is shown eased rather than raw, because the raw value jumps with every attack landed or
@@ -227,7 +227,7 @@ namespace JJBAMod.Modules.Stands
 
             // Built from RoR2's own HUD text rather than TMP's default. The first one that actually has a
             // font is used rather than the first found: some components reference none.
-            var source = System.Linq.Enumerable.FirstOrDefault(hud.GetComponentsInChildren<TextMeshProUGUI>(true), t => t.font && t.fontSharedMaterial);
+            var source = hud.GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(t => t.font && t.fontSharedMaterial);
             if (source)
             {
                 text.font = source.font;
@@ -287,7 +287,7 @@ namespace JJBAMod.Modules.Stands
             rowIconsAge -= Time.unscaledDeltaTime;
             if (rowIcons == null || rowIconsAge <= 0f)
             {
-                rowIcons = panel.GetComponentsInChildren<RoR2.UI.SkillIcon>(false);
+                rowIcons = panel.GetComponentsInChildren<SkillIcon>(false);
                 rowIconsAge = 0.25f;
             }
 
@@ -307,7 +307,7 @@ namespace JJBAMod.Modules.Stands
                 // for a bind that is not showing.
                 foreach (var display in icon.GetComponentsInChildren<InputBindingDisplayController>(false))
                 {
-                    var tmp = display.GetComponent<TMPro.TMP_Text>();
+                    var tmp = display.GetComponent<TMP_Text>();
                     var rect2 = tmp ? tmp.rectTransform : (RectTransform)display.transform;
 
                     if (!tmp || !string.IsNullOrEmpty(tmp.text))

@@ -31,7 +31,7 @@ public static class Stands
         gaugeBuff = Content.CreateAndAddBuff("JJBAStandGauge", null, Color.white, true, false);
         gaugeBuff.isHidden = true;
 
-        var pulverizedBuff = RoR2.LegacyResourcesAPI.Load<BuffDef>("BuffDefs/Pulverized");
+        var pulverizedBuff = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/Pulverized");
         standBreakBuff = Content.CreateAndAddBuff("JJBAStandBreak",
             pulverizedBuff ? pulverizedBuff.iconSprite : null,
             new Color(0.85f, 0.2f, 0.25f),
