@@ -101,11 +101,11 @@ namespace JJBAMod.Modules
             if (!bundle) return;
             punchSwingEffect = Asset.LoadEffect(bundle, "HenrySwordSwingEffect", true);
             punchHitImpactEffect = Asset.LoadEffect(bundle, "ImpactHenrySlash", "", false);
-            Texture2D exploTexture = bundle.LoadAsset<Texture2D>("texBitesTheDustExplosion");
-            if (!exploTexture) return;
-            GameObject Magma = new GameObject("KiraBitesTheDustExplosion");
-            bitesTheDustExplosionEffect = PrefabAPI.InstantiateClone(Magma, "KiraBitesTheDustExplosion", false);
-            UnityEngine.Object.Destroy(Magma);
+            Texture2D explosionTexture = bundle.LoadAsset<Texture2D>("texBitesTheDustExplosion");
+            if (!explosionTexture) return;
+            GameObject prefab = new GameObject("KiraBitesTheDustExplosion");
+            bitesTheDustExplosionEffect = PrefabAPI.InstantiateClone(prefab, "KiraBitesTheDustExplosion", false);
+            UnityEngine.Object.Destroy(prefab);
             EffectComponent effect = bitesTheDustExplosionEffect.AddComponent<EffectComponent>();
             effect.applyScale = true;
             effect.soundName = explosionSound;
@@ -118,7 +118,7 @@ namespace JJBAMod.Modules
             GameObject flip = new GameObject("Flipbook");
             flip.transform.SetParent(bitesTheDustExplosionEffect.transform, false);
             var flipbook = flip.AddComponent<SpriteFlipbook>();
-            flipbook.texture = exploTexture;
+            flipbook.texture = explosionTexture;
             flipbook.columns = 4;
             flipbook.rows = 8;
             flipbook.framesPerSecond = 26;
@@ -167,11 +167,11 @@ namespace JJBAMod.Modules
             time += Time.deltaTime;
             // The frame index is elapsed time times the rate, truncated: at 26 fps, 0.5 seconds
             // gives frame 13.
-            int t = (int)(time * framesPerSecond);
-            if (t >= frames.Length)
+            int frame = (int)(time * framesPerSecond);
+            if (frame >= frames.Length)
             {
                 if (loop)
-                    t %= frames.Length;
+                    frame %= frames.Length;
                 else
                 {
                     // Without loop, the sprite is hidden once the last frame has passed and stays
@@ -180,7 +180,7 @@ namespace JJBAMod.Modules
                     return;
                 }
             }
-            spriteRenderer.sprite = frames[t];
+            spriteRenderer.sprite = frames[frame];
             spriteRenderer.color = color;
         }
         void LateUpdate()
@@ -197,7 +197,7 @@ namespace JJBAMod.Modules
         static Sprite[] Frames(Texture2D texture, int columns, int rows, int frameCount)
         {
             if (!texture) return new Sprite[0];
-            if (cache.TryGetValue(texture, out Sprite[] fs)) return fs;
+            if (cache.TryGetValue(texture, out Sprite[] cached)) return cached;
             // A positive frameCount trims the sheet but can never exceed columns times rows; zero
             // or less uses every cell.
             int count = frameCount > 0 ? Mathf.Min(frameCount, columns * rows) : columns * rows;

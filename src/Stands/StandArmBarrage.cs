@@ -30,11 +30,11 @@ namespace JJBAMod.Modules.Stands
         private readonly List<Ghost> ghosts = new List<Ghost>();
         private static readonly Dictionary<Mesh, int[]> armTriangles = new Dictionary<Mesh, int[]>();
 
-        public void Begin(float duration, Color tint, string a, string b)
+        public void Begin(float duration, Color tint, string alternateA, string alternateB)
         {
             remaining = duration;
             color = tint;
-            alternateA = a; alternateB = b; alternateTimer = 0f;
+            this.alternateA = alternateA; this.alternateB = alternateB; alternateTimer = 0f;
             animator = GetComponentInChildren<Animator>(true);
             renderers = GetComponentsInChildren<SkinnedMeshRenderer>(true);
             if (!material) material = new Material(FX.SpriteMaterial);

@@ -308,11 +308,11 @@ namespace JJBAMod.Modules.Stands
                 foreach (var display in icon.GetComponentsInChildren<InputBindingDisplayController>(false))
                 {
                     var tmp = display.GetComponent<TMP_Text>();
-                    var rect2 = tmp ? tmp.rectTransform : (RectTransform)display.transform;
+                    var textRect = tmp ? tmp.rectTransform : (RectTransform)display.transform;
 
                     if (!tmp || !string.IsNullOrEmpty(tmp.text))
                     {
-                        rect2.GetWorldCorners(corners);
+                        textRect.GetWorldCorners(corners);
                         textTop = Mathf.Max(textTop, panel.InverseTransformPoint(corners[1]).y, panel.InverseTransformPoint(corners[2]).y);
                     }
                 }
