@@ -72,8 +72,8 @@ namespace JJBAMod.Modules
             get
             {
                 if (streak) return streak;
-                Texture2D t = streak = new Texture2D(128, 32, TextureFormat.RGBA32, false) { name = "FXStreak" };
-                t.wrapMode = TextureWrapMode.Clamp;
+                streak = new Texture2D(128, 32, TextureFormat.RGBA32, false) { name = "FXStreak" };
+                streak.wrapMode = TextureWrapMode.Clamp;
                 for (int v = 0; v < 32; v++)
                 {
                     float across = Mathf.Abs(v / 31f * 2f - 1f);
@@ -97,8 +97,8 @@ namespace JJBAMod.Modules
             get
             {
                 if (band) return band;
-                Texture2D t = band = new Texture2D(4, 32, TextureFormat.RGBA32, false) { name = "FXBand" };
-                t.wrapMode = TextureWrapMode.Clamp;
+                band = new Texture2D(4, 32, TextureFormat.RGBA32, false) { name = "FXBand" };
+                band.wrapMode = TextureWrapMode.Clamp;
                 for (int v = 0; v < 32; v++)
                 {
                     float across = Mathf.Abs(v / 31f * 2f - 1f);
